@@ -1,0 +1,178 @@
+// Stand-in for Unity's immediate-mode GUI and the Input System's keyboard and gamepad. Nothing is
+// painted: each OnGUI pass records what it drew (kind, text, screen rectangle) so that a person or a
+// test can read the screen, and input given between frames is taken by the next pass.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
+    public enum TextClipping { Overflow, Clip }
+
+    public record GUIStyleState
+    {
+        public Texture2D background { get; set; }
+        public Color textColor { get; set; }
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+
+        public GUIStyle(GUIStyle other)
+        {
+            (fontSize, fontStyle, alignment, clipping, wordWrap, richText) = (other.fontSize, other.fontStyle, other.alignment, other.clipping, other.wordWrap, other.richText);
+            (normal, hover, active, focused) = (other.normal with { }, other.hover with { }, other.active with { }, other.focused with { });
+        }
+
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public TextClipping clipping { get; set; }
+        public bool wordWrap { get; set; }
+        public bool richText { get; set; } = true;
+        public RectOffset border { get; set; } = new();
+        public RectOffset padding { get; set; } = new();
+        public GUIStyleState normal { get; set; } = new();
+        public GUIStyleState hover { get; set; } = new();
+        public GUIStyleState active { get; set; } = new();
+        public GUIStyleState focused { get; set; } = new();
+    }
+
+    public class GUISkin
+    {
+        public GUIStyle label { get; } = new();
+        public GUIStyle box { get; } = new();
+        public GUIStyle button { get; } = new();
+        public GUIStyle textField { get; } = new();
+    }
+
+    public class GUIContent(string text, string tooltip = "")
+    {
+        public static GUIContent none => new("");
+        public string text { get; } = text;
+        public string tooltip { get; } = tooltip;
+    }
+
+    public static class GUI
+    {
+        /// <summary>One thing drawn in the last pass, with its rectangle in screen pixels.</summary>
+        public readonly record struct Item(string Kind, string Text, Rect Rect);
+
+        public static readonly List<Item> Drawn = new();
+        private static readonly Stack<Vector2> offsets = new();
+        private static Vector2 offset;
+        private static Vector2? click;
+        private static string typed = "", nextControlName, focusedControl;
+        private static float wheel;
+
+        public static GUISkin skin { get; } = new();
+        public static int depth { get; set; }
+        public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+
+        /// <summary>A click at a screen point in the next pass: a Button there returns true, a TextField there takes focus.</summary>
+        public static void Click(Vector2 screenPoint) => click = screenPoint;
+
+        /// <summary>Text typed into the focused TextField in the next pass; '\b' deletes a character.</summary>
+        public static void Type(string text) => typed += text;
+
+        /// <summary>A scroll-wheel delta in layout units for the next scroll view.</summary>
+        public static void Scroll(float delta) => wheel += delta;
+
+        internal static void BeginPass()
+        {
+            Drawn.Clear();
+            offsets.Clear();
+            offset = Vector2.zero;
+            matrix = Matrix4x4.identity;
+        }
+
+        internal static void EndPass()
+        {
+            // A click on nothing takes the focus away.
+            if (click != null) focusedControl = null;
+            (click, typed, wheel) = (null, "", 0);
+        }
+
+        private static Rect Record(string kind, string text, Rect rect)
+        {
+            var a = matrix.MultiplyPoint(new Vector3(rect.x + offset.x, rect.y + offset.y, 0));
+            var b = matrix.MultiplyPoint(new Vector3(rect.x + offset.x + rect.width, rect.y + offset.y + rect.height, 0));
+            var screen = new Rect(a.x, a.y, b.x - a.x, b.y - a.y);
+            Drawn.Add(new Item(kind, text, screen));
+            return screen;
+        }
+
+        private static bool Clicked(Rect screen)
+        {
+            if (click is not Vector2 point || !screen.Contains(point)) return false;
+            click = null;
+            return true;
+        }
+
+        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", text, position);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("Label", content.text, position);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("Box", content.text, position);
+        public static void DrawTexture(Rect position, Texture image) => Record("Texture", image ? image.name : "", position);
+        public static bool Button(Rect position, string text, GUIStyle style) => Clicked(Record("Button", text, position));
+        public static void SetNextControlName(string name) => nextControlName = name;
+        public static string GetNameOfFocusedControl() => focusedControl ?? "";
+
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
+        {
+            var controlName = nextControlName ?? "";
+            nextControlName = null;
+            if (Clicked(Record("TextField", text, position))) focusedControl = controlName;
+            if (focusedControl != controlName || typed == "") return text;
+            foreach (var c in typed) text = c == '\b' ? text[..Math.Max(0, text.Length - 1)] : text + c;
+            typed = "";
+            return text.Length > maxLength ? text[..maxLength] : text;
+        }
+
+        public static void BeginGroup(Rect position)
+        {
+            offsets.Push(offset);
+            offset += position.position;
+        }
+
+        public static void EndGroup() => offset = offsets.Pop();
+
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
+        {
+            scrollPosition.y = Mathf.Clamp(scrollPosition.y + wheel, 0, Mathf.Max(0, viewRect.height - position.height));
+            wheel = 0;
+            Record("ScrollView", "", position);
+            offsets.Push(offset);
+            offset += position.position - scrollPosition;
+            return scrollPosition;
+        }
+
+        public static void EndScrollView() => offset = offsets.Pop();
+    }
+}
+
+namespace UnityEngine.InputSystem
+{
+    public class ButtonControl
+    {
+        private int pressedFrame = -1;
+        public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
+
+        /// <summary>Presses the control for the next frame only.</summary>
+        public void Press() => pressedFrame = Time.frameCount + 1;
+    }
+
+    public class Keyboard
+    {
+        public static Keyboard current { get; } = new();
+        public ButtonControl escapeKey { get; } = new();
+    }
+
+    public class Gamepad
+    {
+        public static Gamepad current { get; } = new();
+        public ButtonControl buttonEast { get; } = new();
+    }
+}
