@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -23,13 +22,12 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; init; }
         public string Location { get; init; }
     }
 
     public static class Paths
     {
-        /// <summary>Where the settings files are written: BepInEx/config under the game's folder.</summary>
+        // Where the settings files are written: BepInEx/config under the game's folder.
         public static string ConfigPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
     }
 
@@ -38,7 +36,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
@@ -79,33 +77,20 @@ namespace BepInEx.Configuration
         public AcceptableValueBase AcceptableValues { get; } = acceptableValues;
     }
 
-    public abstract class ConfigEntryBase(string section, string key, object defaultValue, ConfigDescription description)
-    {
-        public string Section { get; } = section;
-        public string Key { get; } = key;
-        public object DefaultValue { get; } = defaultValue;
-        public ConfigDescription Description { get; } = description;
-        public abstract object BoxedValue { get; set; }
-    }
-
-    public sealed class ConfigEntry<T>(string section, string key, T defaultValue, ConfigDescription description)
-        : ConfigEntryBase(section, key, defaultValue, description)
+    public sealed class ConfigEntry<T>(T defaultValue, ConfigDescription description)
     {
         private T current = defaultValue;
-        /// <summary>A value outside the acceptable range is clamped to it.</summary>
-        public T Value { get => current; set => current = Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value); }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        // A value outside the acceptable range is clamped to it.
+        public T Value { get => current; set => current = description.AcceptableValues == null ? value : (T)description.AcceptableValues.Clamp(value); }
     }
 
-    /// <summary>
-    /// A settings file of [Section] headers and "Key = value" lines. Values already in the file are
-    /// read when an entry is bound; the whole file is written again with every bound entry.
-    /// </summary>
+    // A settings file of [Section] headers and "Key = value" lines. Values already in the file are read
+    // when an entry is bound; the whole file is written again with every bound entry.
     public class ConfigFile
     {
         private readonly string path;
         private readonly Dictionary<(string, string), string> saved = new();
-        private readonly List<ConfigEntryBase> entries = new();
+        private readonly List<(string Section, string Text)> entries = new();
 
         public ConfigFile(string path)
         {
@@ -122,29 +107,19 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(defaultValue, description);
             // A value that does not read as the entry's type keeps the default.
-            if (saved.TryGetValue((section, key), out var text) && TryRead(text, typeof(T), out var value)) entry.BoxedValue = value;
-            entries.Add(entry);
+            if (saved.TryGetValue((section, key), out var text) && TryRead(text, typeof(T), out var value)) entry.Value = (T)value;
+            var range = description.AcceptableValues == null ? "" : $"# Acceptable value range: {description.AcceptableValues.Describe()}\n";
+            entries.Add((section, $"## {description.Description}\n# Setting type: {typeof(T).Name}\n# Default value: {Write(defaultValue)}\n{range}{key} = {Write(entry.Value)}\n\n"));
             Save();
             return entry;
         }
 
         private void Save()
         {
-            var file = new StringBuilder();
-            foreach (var group in entries.GroupBy(e => e.Section))
-            {
-                file.Append($"[{group.Key}]\n\n");
-                foreach (var e in group)
-                {
-                    file.Append($"## {e.Description.Description}\n# Setting type: {e.DefaultValue.GetType().Name}\n# Default value: {Write(e.DefaultValue)}\n");
-                    if (e.Description.AcceptableValues != null) file.Append($"# Acceptable value range: {e.Description.AcceptableValues.Describe()}\n");
-                    file.Append($"{e.Key} = {Write(e.BoxedValue)}\n\n");
-                }
-            }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, file.ToString());
+            File.WriteAllText(path, string.Concat(entries.GroupBy(e => e.Section).Select(g => $"[{g.Key}]\n\n" + string.Concat(g.Select(e => e.Text)))));
         }
 
         // Vector3 is written as "x, y, z"; other values in the invariant culture.

@@ -8,8 +8,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum HideFlags { None, HideAndDontSave = 61 }
+    public enum CursorLockMode { None, Locked }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder(int order) : Attribute { public int order { get; } = order; }
@@ -24,7 +24,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
         public static bool operator ==(Object a, Object b) => ReferenceEquals(a, b) || (!a && !b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public override string ToString() => name;
         public static void Destroy(Object o) { if (o) o.Remove(); }
         internal virtual void Remove() => destroyed = true;
 
@@ -137,16 +136,16 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { public bool enabled { get; set; } = true; }
+    public class Behaviour : Component { public bool enabled = true; }
     public class MonoBehaviour : Behaviour { }
 
     public sealed class Transform : Component
     {
         internal readonly List<Transform> children = new();
         private Transform parentTransform;
-        public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 localPosition;
+        public Quaternion localRotation = Quaternion.identity;
+        public Vector3 localScale = Vector3.one;
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public int childCount => children.Count;
         public Vector3 lossyScale => parent ? Vector3.Scale(parent.lossyScale, localScale) : localScale;
@@ -189,9 +188,8 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
+        public static float unscaledTime, deltaTime;
+        public static int frameCount;
     }
 
     public static class Screen
@@ -202,16 +200,15 @@ namespace UnityEngine
 
     public static class Cursor
     {
-        public static CursorLockMode lockState { get; set; } = CursorLockMode.Locked;
-        public static bool visible { get; set; }
+        public static CursorLockMode lockState = CursorLockMode.Locked;
+        public static bool visible;
     }
 
-    /// <summary>The frame loop: what the engine does once a frame, driven by the example and the tests.</summary>
+    // The frame loop: what the engine does once a frame, driven by the example and the tests.
     public static class PlayerLoop
     {
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new();
 
-        /// <summary>Advances the clock and calls Update, LateUpdate and OnGUI in execution order.</summary>
         public static void Frame(float seconds = 1 / 60f)
         {
             Time.frameCount++;
@@ -229,7 +226,7 @@ namespace UnityEngine
             for (var t = 0f; t < seconds; t += 1 / 60f) Frame();
         }
 
-        /// <summary>Destroys every object in the scene, for a fresh start in tests.</summary>
+        // Destroys every object in the scene, for a fresh start in tests.
         public static void Reset()
         {
             foreach (var g in GameObject.all.ToList()) if (g && !g.transform.parent) Object.Destroy(g);
@@ -244,7 +241,7 @@ namespace UnityEngine
             foreach (var b in behaviours) if (b && b.enabled && b.gameObject.activeInHierarchy) Send(b, message);
         }
 
-        /// <summary>Calls a message method by name, as the engine does; an exception is logged, not thrown.</summary>
+        // Calls a message method by name, as the engine does; an exception is logged, not thrown.
         internal static bool Send(Component target, string message)
         {
             var key = (target.GetType(), message);
@@ -275,7 +272,6 @@ namespace UnityEngine
         public static Vector2 zero => default;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3(float x, float y, float z)
@@ -325,22 +321,12 @@ namespace UnityEngine
         }
         // Unity's order: z, then x, then y.
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
-        {
-            var f = forward.normalized;
-            var r = Vector3.Cross(up, f).normalized;
-            var u = Vector3.Cross(f, r);
-            // Rotation matrix with columns r, u, f, turned into a quaternion.
-            float trace = r.x + u.y + f.z;
-            if (trace > 0) { var s = MathF.Sqrt(trace + 1) * 2; return new((u.z - f.y) / s, (f.x - r.z) / s, (r.y - u.x) / s, s / 4); }
-            if (r.x > u.y && r.x > f.z) { var s = MathF.Sqrt(1 + r.x - u.y - f.z) * 2; return new(s / 4, (u.x + r.y) / s, (f.x + r.z) / s, (u.z - f.y) / s); }
-            if (u.y > f.z) { var s = MathF.Sqrt(1 + u.y - r.x - f.z) * 2; return new((u.x + r.y) / s, s / 4, (f.y + u.z) / s, (f.x - r.z) / s); }
-            var t = MathF.Sqrt(1 + f.z - r.x - u.y) * 2;
-            return new((f.x + r.z) / t, (f.y + u.z) / t, t / 4, (r.y - u.x) / t);
-        }
+        // Yaw and pitch toward forward; the ship's up is the world's up.
+        public static Quaternion LookRotation(Vector3 forward, Vector3 up) =>
+            Euler(-MathF.Asin(forward.normalized.y) * 180 / MathF.PI, MathF.Atan2(forward.x, forward.z) * 180 / MathF.PI, 0);
     }
 
-    /// <summary>Translation, rotation and scale, which is all that GUI.matrix is given.</summary>
+    // Translation, rotation and scale, which is all that GUI.matrix is given.
     public readonly struct Matrix4x4(Vector3 translation, Quaternion rotation, Vector3 scale)
     {
         public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);

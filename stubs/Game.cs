@@ -30,7 +30,7 @@ public class StartOfRound : MonoBehaviour
 
     private void Awake() => Instance = this;
 
-    /// <summary>Hangs every suit along the rack from the rightmost place and shows it.</summary>
+    // Hangs every suit along the rack from the rightmost place and shows it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PositionSuitsOnRack()
     {
@@ -47,7 +47,7 @@ public class UnlockableSuit : MonoBehaviour
 {
     public int suitID;
 
-    /// <summary>Keeps the suit's hanger usable.</summary>
+    // Keeps the suit's hanger usable.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
@@ -69,8 +69,8 @@ public class InteractTrigger : MonoBehaviour
 {
     public string hoverTip, holdTip;
     public Sprite hoverIcon;
-    public bool interactable = true, holdInteraction, interactCooldown = true, disableTriggerMesh, oneHandedItemAllowed = true, twoHandedItemAllowed;
-    public float timeToHold = .5f, timeToHoldSpeedMultiplier = 1, cooldownTime = 1;
+    public bool interactable = true, holdInteraction, interactCooldown, disableTriggerMesh, oneHandedItemAllowed, twoHandedItemAllowed;
+    public float timeToHold, timeToHoldSpeedMultiplier = 1, cooldownTime;
     public InteractEvent onInteract = new(), onInteractEarly = new(), onInteractEarlyOtherClients = new(), onStopInteract = new(), onCancelAnimation = new();
     public InteractEventFloat holdingInteractEvent = new();
 }
@@ -82,7 +82,7 @@ public class QuickMenuManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OpenQuickMenu() => isMenuOpen = true;
 
-    /// <summary>Esc opens the pause menu, or closes it when it is open.</summary>
+    // Esc opens the pause menu, or closes it when it is open.
     private void Update()
     {
         if (!Keyboard.current.escapeKey.wasPressedThisFrame) return;
@@ -111,7 +111,7 @@ namespace GameNetcodeStuff
         private InteractTrigger held;
         private float heldFor;
 
-        /// <summary>The player presses interact on a trigger and keeps holding it.</summary>
+        // The player presses interact on a trigger and keeps holding it.
         public void HoldInteract(InteractTrigger trigger) => (held, heldFor) = (trigger, 0);
 
         public void ReleaseInteract()
@@ -120,7 +120,7 @@ namespace GameNetcodeStuff
             held = null;
         }
 
-        /// <summary>A hold trigger fires onInteract once it has been held for timeToHold; others at once.</summary>
+        // A hold trigger fires onInteract once it has been held for timeToHold; others at once.
         private void Update()
         {
             if (!held) return;

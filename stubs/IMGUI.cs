@@ -6,14 +6,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
+    public enum TextAnchor { MiddleLeft, MiddleCenter }
     public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
 
     public record GUIStyleState
     {
-        public Texture2D background { get; set; }
-        public Color textColor { get; set; }
+        public Texture2D background;
+        public Color textColor;
     }
 
     public class GUIStyle
@@ -26,26 +26,18 @@ namespace UnityEngine
             (normal, hover, active, focused) = (other.normal with { }, other.hover with { }, other.active with { }, other.focused with { });
         }
 
-        public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
-        public TextAnchor alignment { get; set; }
-        public TextClipping clipping { get; set; }
-        public bool wordWrap { get; set; }
-        public bool richText { get; set; } = true;
-        public RectOffset border { get; set; } = new();
-        public RectOffset padding { get; set; } = new();
-        public GUIStyleState normal { get; set; } = new();
-        public GUIStyleState hover { get; set; } = new();
-        public GUIStyleState active { get; set; } = new();
-        public GUIStyleState focused { get; set; } = new();
+        public int fontSize;
+        public FontStyle fontStyle;
+        public TextAnchor alignment;
+        public TextClipping clipping;
+        public bool wordWrap, richText = true;
+        public RectOffset border = new(), padding = new();
+        public GUIStyleState normal = new(), hover = new(), active = new(), focused = new();
     }
 
     public class GUISkin
     {
-        public GUIStyle label { get; } = new();
-        public GUIStyle box { get; } = new();
-        public GUIStyle button { get; } = new();
-        public GUIStyle textField { get; } = new();
+        public readonly GUIStyle label = new(), box = new(), button = new(), textField = new();
     }
 
     public class GUIContent(string text, string tooltip = "")
@@ -57,7 +49,7 @@ namespace UnityEngine
 
     public static class GUI
     {
-        /// <summary>One thing drawn in the last pass, with its rectangle in screen pixels.</summary>
+        // One thing drawn in the last pass, with its rectangle in screen pixels.
         public readonly record struct Item(string Kind, string Text, Rect Rect);
 
         public static readonly List<Item> Drawn = new();
@@ -72,13 +64,13 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        /// <summary>A click at a screen point in the next pass: a Button there returns true, a TextField there takes focus.</summary>
+        // A click at a screen point in the next pass: a Button there returns true, a TextField there takes focus.
         public static void Click(Vector2 screenPoint) => click = screenPoint;
 
-        /// <summary>Text typed into the focused TextField in the next pass; '\b' deletes a character.</summary>
+        // Text typed into the focused TextField in the next pass; '\b' deletes a character.
         public static void Type(string text) => typed += text;
 
-        /// <summary>A scroll-wheel delta in layout units for the next scroll view.</summary>
+        // A scroll-wheel delta in layout units for the next scroll view.
         public static void Scroll(float delta) => wheel += delta;
 
         internal static void BeginPass()
@@ -160,7 +152,7 @@ namespace UnityEngine.InputSystem
         private int pressedFrame = -1;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
 
-        /// <summary>Presses the control for the next frame only.</summary>
+        // Presses the control for the next frame only.
         public void Press() => pressedFrame = Time.frameCount + 1;
     }
 

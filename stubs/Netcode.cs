@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 
     public readonly struct FixedString128Bytes(string value)
     {
@@ -26,7 +26,7 @@ namespace Unity.Netcode
 {
     using Unity.Collections;
 
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced }
 
     public sealed class FastBufferWriter(int size, Allocator allocator) : IDisposable
     {
@@ -98,7 +98,7 @@ namespace Unity.Netcode
         private TcpListener listener;
         private ulong nextClientId = 1;
 
-        /// <summary>The first NetworkManager in the scene, until it is destroyed.</summary>
+        // The first NetworkManager in the scene, until it is destroyed.
         public static NetworkManager Singleton { get; private set; }
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
@@ -106,7 +106,7 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => peers.Keys.Prepend(LocalClientId).Where(id => IsServer || id == LocalClientId).Order().ToList();
 
-        /// <summary>The port the host listens on, useful when it was started on port 0.</summary>
+        // The port the host listens on, useful when it was started on port 0.
         public int Port { get; private set; }
 
         private void Awake() { if (!Singleton) Singleton = this; }
@@ -164,7 +164,7 @@ namespace Unity.Netcode
             }) { IsBackground = true }.Start();
         }
 
-        /// <summary>Clients reach only the server; the server reaches any client.</summary>
+        // Clients reach only the server; the server reaches any client.
         internal void Send(ulong clientId, string name, byte[] payload)
         {
             if (clientId == LocalClientId) { inbox.Enqueue((LocalClientId, name, payload)); return; }

@@ -32,7 +32,7 @@ namespace UnityEngine
 
     public class Sprite : Object { }
 
-    /// <summary>A shader is its name and the property names its materials have.</summary>
+    // A shader is its name and the property names its materials have.
     public class Shader : Object
     {
         internal readonly string[] properties;
@@ -65,19 +65,18 @@ namespace UnityEngine
         public Texture mainTexture => GetTexture(HasProperty("_BaseColorMap") ? "_BaseColorMap" : "_MainTex");
     }
 
-    public class Mesh : Object { public Bounds bounds { get; set; } }
+    public class Mesh : Object { public Bounds bounds; }
 
-    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
+    public class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-        public Material[] sharedMaterials { get; set; } = Array.Empty<Material>();
+        public bool enabled = true, forceRenderingOff;
+        public uint renderingLayerMask = 1;
+        public Material[] sharedMaterials = Array.Empty<Material>();
         public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
 
-        /// <summary>World bounds: the mesh's bounds through the transform, or a point without a mesh.</summary>
+        // World bounds: the mesh's bounds through the transform, or a point without a mesh.
         public Bounds bounds
         {
             get
@@ -128,7 +127,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering.HighDefinition
 {
-    /// <summary>Plain stand-in: there is no render pipeline to recompute keywords for.</summary>
+    // Plain stand-in: there is no render pipeline to recompute keywords for.
     public static class HDMaterial
     {
         public static bool ValidateMaterial(Material material) => true;

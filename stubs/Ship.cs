@@ -8,7 +8,7 @@ public static class Ship
 {
     public const int RoomLayer = 8;
 
-    /// <summary>Builds the ship with one hanging suit per name; the player with localClientId plays here.</summary>
+    // Builds the ship with one hanging suit per name; the player with localClientId plays here.
     public static StartOfRound Build(ulong localClientId, params string[] suitNames)
     {
         var room = new GameObject("HangarShip").transform;
@@ -70,7 +70,7 @@ public static class Ship
         return round;
     }
 
-    /// <summary>A shown part: a box mesh of the given size centered on its pivot.</summary>
+    // A shown part: a box mesh of the given size centered on its pivot.
     public static GameObject Part(string name, Transform parent, Vector3 position, Vector3 size, Material material)
     {
         var part = new GameObject(name);

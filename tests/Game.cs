@@ -8,7 +8,7 @@ global using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>One game as the example starts it: the ship, the network as host, the plug-in as BepInEx creates it.</summary>
+// One game as the example starts it: the ship, the network as host, the plug-in as BepInEx creates it.
 public abstract class Game : IDisposable
 {
     protected static readonly string[] Suits = { "Orange suit", "Green suit", "Hazard suit", "Pajama suit", "Purple Suit" };
@@ -16,7 +16,7 @@ public abstract class Game : IDisposable
     protected StartOfRound Round;
     protected NetworkManager Network;
     protected GameObject Manager;
-    protected PlayerControllerB Me => Round.allPlayerScripts[0];
+    protected static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
     protected GameObject Locker => Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == "SuitLocker")?.gameObject;
     protected InteractTrigger LockerTrigger => Object.FindObjectsOfType<InteractTrigger>().First(t => t.name == "SuitLockerInteraction");
     protected static string Status => GUI.Drawn[^2].Text;
@@ -54,14 +54,14 @@ public abstract class Game : IDisposable
     protected static void Click(GUI.Item item)
     {
         GUI.Click(item.Rect.center);
-        PlayerLoop.Frame();
+        PlayerLoop.Run(.03f);
     }
 
     protected static GUI.Item Button(string text) => GUI.Drawn.First(i => i.Kind == "Button" && i.Text == text);
     protected static GUI.Item WearButton(string suit) => GUI.Drawn.SkipWhile(i => i.Text != suit).First(i => i.Kind == "Button");
     protected static string[] Rows => GUI.Drawn.SkipWhile(i => i.Kind != "ScrollView").Skip(1).Where(i => i.Kind == "Label").Select(i => i.Text).SkipLast(2).ToArray();
 
-    /// <summary>Runs frames in real time until the condition holds, for messages between games.</summary>
+    // Runs frames in real time until the condition holds, for messages between games.
     protected static void RunUntil(Func<bool> condition, float seconds = 5)
     {
         var until = DateTime.Now.AddSeconds(seconds);

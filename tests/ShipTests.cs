@@ -30,17 +30,18 @@ public class ShipTests : Game
     {
         Build();
         var (anchor, room) = (Round.rightmostSuitPosition.position, Round.elevatorTransform);
-        var rackMaterial = new Material(new Shader("HDRP/Lit", "_BaseColorMap")) { name = "Clothes_Rack" };
-        var rackTexture = new Material(new Shader("HDRP/Lit", "_BaseColorMap")) { name = "Hooks" };
-        rackTexture.SetTexture("_BaseColorMap", new Texture2D(1, 1) { name = "SuitRack_Albedo" });
-        Ship.Part("ByMaterial", room, anchor + Vector3.right, Vector3.one, rackMaterial);
-        Ship.Part("ByTexture", room, anchor + Vector3.right, Vector3.one, rackTexture);
-        Ship.Part("ByMesh", room, anchor + Vector3.right, Vector3.one, null).GetComponent<MeshFilter>().sharedMesh.name = "clothing rack LOD0";
+        var shader = new Shader("HDRP/Lit", "_BaseColorMap");
+        var byTexture = new Material(shader);
+        byTexture.SetTexture("_BaseColorMap", new Texture2D(1, 1) { name = "SuitRack_Albedo" });
+        Mesh Add(string name, float x, Material material = null, Transform parent = null) => Ship.Part(name, parent ?? room, anchor + new Vector3(x, 0, 0), Vector3.one, material).GetComponent<MeshFilter>().sharedMesh;
+        Add("ByMaterial", 1, new Material(shader) { name = "Clothes_Rack" });
+        Add("ByTexture", 1, byTexture);
+        Add("ByMesh", 1).name = "clothing rack LOD0";
         // Pivot 4.5 m away, but its bounds center is within 5 m.
-        Ship.Part("Clothes Rack near", room, anchor + new Vector3(4.5f, 0, 0), Vector3.one, null).GetComponent<MeshFilter>().sharedMesh.bounds = new Bounds(new Vector3(-1, 0, 0), Vector3.one);
-        Ship.Part("Clothes Rack far", room, anchor + new Vector3(6, 0, 0), Vector3.one, null);
-        Ship.Part("NurbsPath.004", room, anchor + Vector3.right, Vector3.one, null);
-        var nested = Ship.Part("Ring", Part("Rail").transform, anchor, Vector3.one, null);
+        Add("Clothes Rack near", 4.5f).bounds = new Bounds(new Vector3(-1, 0, 0), Vector3.one);
+        Add("Clothes Rack far", 6);
+        Add("NurbsPath.004", 1);
+        Add("Ring", 0, null, Part("Rail").transform);
         var wall = Object.FindObjectsOfType<BoxCollider>().First(c => c.name == "ShipInside");
         Load();
         foreach (var name in new[] { "Rail", "Ring", "ByMaterial", "ByTexture", "ByMesh", "Clothes Rack near", "NurbsPath.002" }) Assert.False(Part(name).enabled, name);
