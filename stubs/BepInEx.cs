@@ -17,7 +17,6 @@ namespace BepInEx
     {
         public string GUID { get; } = GUID;
         public string Name { get; } = Name;
-        public string Version { get; } = Version;
     }
 
     public class PluginInfo

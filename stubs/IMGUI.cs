@@ -44,7 +44,6 @@ namespace UnityEngine
     {
         public static GUIContent none => new("");
         public string text { get; } = text;
-        public string tooltip { get; } = tooltip;
     }
 
     public static class GUI

@@ -12,22 +12,12 @@ namespace UnityEngine
 
     public class Texture : Object { }
 
-    public class Texture2D : Texture
+    public class Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true) : Texture
     {
         private static Texture2D white;
-        private readonly int width;
-        private readonly Color[] pixels;
-        public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true) => pixels = new Color[(this.width = width) * height];
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
-        public static Texture2D whiteTexture => white ??= Solid("UnityWhite");
-
-        internal static Texture2D Solid(string name)
-        {
-            var texture = new Texture2D(1, 1) { name = name };
-            texture.SetPixel(0, 0, Color.white);
-            return texture;
-        }
+        public static Texture2D whiteTexture => white ??= new Texture2D(1, 1) { name = "UnityWhite" };
     }
 
     public class Sprite : Object { }
@@ -114,7 +104,7 @@ namespace UnityEngine
                 var prefab = new GameObject(assetName, false);
                 prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = assetName, bounds = new Bounds(new Vector3(0, size[1] / 2, 0), new Vector3(size[0], size[1], size[2])) };
                 var material = new Material(new Shader("Standard", "_MainTex")) { name = assetName };
-                material.SetTexture("_MainTex", Texture2D.Solid(assetName + "_Albedo"));
+                material.SetTexture("_MainTex", new Texture2D(1, 1) { name = assetName + "_Albedo" });
                 prefab.AddComponent<MeshRenderer>().sharedMaterial = material;
                 bundle.assets[parts[0]] = prefab;
             }

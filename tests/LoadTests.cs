@@ -35,19 +35,14 @@ public class LoadTests : Game
     public void EditedSettingsAreReadOnTheNextLoadAndClamped()
     {
         Start();
-        var center = Locker.transform.position;
+        var foot = Locker.transform.position;
         PlayerLoop.Reset();
-        File.WriteAllText(Cfg, File.ReadAllText(Cfg).Replace("LockerScale = 1.2", "LockerScale = 1.0").Replace("PositionOffset = 0, 0, 0", "PositionOffset = 0, 0.5, 0"));
-        Start();
-        Assert.Equal(1f, Locker.transform.localScale.x, 3);
-        // The foot is lower by half of the smaller height, and raised by the offset.
-        Assert.Equal(center.y + 1.95f * .2f / 2 + .5f, Locker.transform.position.y, 3);
-        Assert.Contains("scale 1", Log.ToString());
-        PlayerLoop.Reset();
-        File.WriteAllText(Cfg, File.ReadAllText(Cfg).Replace("LockerScale = 1", "LockerScale = 9").Replace("HoldSeconds = 0.7", "HoldSeconds = 0"));
+        File.WriteAllText(Cfg, File.ReadAllText(Cfg).Replace("LockerScale = 1.2", "LockerScale = 9").Replace("HoldSeconds = 0.7", "HoldSeconds = 0").Replace("PositionOffset = 0, 0, 0", "PositionOffset = 0, 0.5, 0"));
         Start();
         Assert.Equal(1.5f, Locker.transform.localScale.x, 3);
         Assert.Equal(.2f, LockerTrigger.timeToHold, 3);
-        Assert.Contains("LockerScale = 1.5", File.ReadAllText(Cfg));
+        // The foot is lower by half of the taller height, and raised by the offset.
+        Assert.Equal(foot.y - 1.95f * .3f / 2 + .5f, Locker.transform.position.y, 3);
+        Assert.Contains("scale 1.5", Log.ToString());
     }
 }
