@@ -27,7 +27,9 @@ if (mode == "host")
 }
 
 var me = GameNetworkManager.Instance.localPlayerController;
-me.HoldInteract(Object.FindObjectsOfType<InteractTrigger>().First(t => t.name == "SuitLockerInteraction"));
+var locker = Object.FindObjectsOfType<InteractTrigger>().FirstOrDefault(t => t.name == "SuitLockerInteraction");
+if (locker == null) return; // the plug-in did not load
+me.HoldInteract(locker);
 Frames(1);
 Console.WriteLine("Screen after holding interact at the locker:");
 foreach (var item in GUI.Drawn.Where(i => i.Text != "")) Console.WriteLine($"  {item.Kind,-9} {item.Text}");
