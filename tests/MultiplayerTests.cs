@@ -67,7 +67,7 @@ public class MultiplayerTests : Game
         PlayerLoop.Frame();
         // The new manager has the handlers, and the rate limit starts anew.
         Send(Peer(Network), SuitLockerPlugin.RequestMessage, 0, 256, 2, Key(2));
-        RunUntil(() => Round.allPlayerScripts[1].currentSuitID == 2, 1);
+        RunUntil(() => Round.allPlayerScripts[1].currentSuitID == 2);
     }
 
     [Fact]
