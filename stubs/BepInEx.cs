@@ -130,8 +130,12 @@ namespace BepInEx.Configuration
         {
             try
             {
-                var n = text.Split(',').Select(p => float.Parse(p, CultureInfo.InvariantCulture)).ToArray();
-                value = type == typeof(Vector3) ? new Vector3(n[0], n[1], n[2]) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+                if (type != typeof(Vector3)) value = Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+                else
+                {
+                    var n = text.Split(',').Select(p => float.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+                    value = new Vector3(n[0], n[1], n[2]);
+                }
                 return true;
             }
             catch (Exception e) when (e is FormatException or IndexOutOfRangeException or InvalidCastException) { value = null; return false; }

@@ -208,6 +208,7 @@ namespace UnityEngine
     public static class PlayerLoop
     {
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new();
+        private static readonly Dictionary<Type, int> orders = new();
 
         public static void Frame(float seconds = 1 / 60f)
         {
@@ -237,9 +238,12 @@ namespace UnityEngine
         private static void Call(string message)
         {
             var behaviours = GameObject.all.ToList().Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>())
-                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
+                .OrderBy(b => Order(b.GetType())).ToList();
             foreach (var b in behaviours) if (b && b.enabled && b.gameObject.activeInHierarchy) Send(b, message);
         }
+
+        private static int Order(Type type) =>
+            orders.TryGetValue(type, out var order) ? order : orders[type] = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
 
         // Calls a message method by name, as the engine does; an exception is logged, not thrown.
         internal static bool Send(Component target, string message)
