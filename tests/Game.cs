@@ -13,6 +13,7 @@ public abstract class Game : IDisposable
 {
     protected static readonly string[] Suits = { "Orange suit", "Green suit", "Hazard suit", "Pajama suit", "Purple Suit" };
     protected readonly StringWriter Log = new();
+    private readonly TextWriter console = Console.Out;
     protected StartOfRound Round;
     protected NetworkManager Network;
     protected GameObject Manager;
@@ -72,6 +73,6 @@ public abstract class Game : IDisposable
     public void Dispose()
     {
         PlayerLoop.Reset();
-        Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+        Console.SetOut(console);
     }
 }
