@@ -176,12 +176,12 @@ namespace SuitLocker
             var hit=float.PositiveInfinity;
             // Sample the whole supplied rack anchor so a rounded stock back does
             // not make one blocked center ray look like free space.
-            var lateral2=Vector3.Cross(room.up,outward).normalized;
+            var lateral=Vector3.Cross(room.up,outward).normalized;
             // Rays are cast at -45%, 0% and +45% of the scaled locker width, and the nearest
             // qualifying hit wins.
             foreach(var offset in new[] { -.45f,0,.45f })
             {
-                var origin=wallPosition+lateral2*(meshBounds.size.x*Size.Value*offset);
+                var origin=wallPosition+lateral*(meshBounds.size.x*Size.Value*offset);
                 foreach(var wallHit in Physics.RaycastAll(origin,-outward,3,round.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))
                 {
                     // Only surfaces that face back into the room are counted, meaning a normal
