@@ -167,7 +167,6 @@ namespace Unity.Netcode
         // Clients reach only the server; the server reaches any client.
         internal void Send(ulong clientId, string name, byte[] payload)
         {
-            if (clientId == LocalClientId) { inbox.Enqueue((LocalClientId, name, payload)); return; }
             if (!peers.TryGetValue(IsServer ? clientId : ServerClientId, out var peer)) return;
             var frame = new MemoryStream();
             var writer = new BinaryWriter(frame);
