@@ -36,7 +36,7 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object =>
-            GameObject.all.ToList().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
+            GameObject.all.Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
     }
 
     public sealed class GameObject : Object
@@ -237,7 +237,7 @@ namespace UnityEngine
 
         private static void Call(string message)
         {
-            var behaviours = GameObject.all.ToList().Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>())
+            var behaviours = GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>())
                 .OrderBy(b => Order(b.GetType())).ToList();
             foreach (var b in behaviours) if (b && b.enabled && b.gameObject.activeInHierarchy) Send(b, message);
         }
