@@ -24,7 +24,7 @@ namespace SuitLocker
         /// </summary>
         internal const string RequestMessage=Id+".request.v1";
         internal const string ApplyMessage=Id+".apply.v1";
-        internal static ConfigEntry<float> HoldSeconds,RotationOffset,Size,MountBelowAnchor;
+        internal static ConfigEntry<float> HoldSeconds,RotationOffset,LockerScale,MountBelowAnchor;
         internal static ConfigEntry<Vector3> PositionOffset;
         internal GameObject Locker;internal SuitMenu Menu;GameObject lockerPrefab;AssetBundle bundle;NetworkManager registeredManager;
         float nextScan,nextSnapshot;bool loggedRack;readonly Dictionary<ulong,float> requestTimes=new();readonly Dictionary<Renderer,bool> hiddenRackRenderers=new();
@@ -36,7 +36,7 @@ namespace SuitLocker
             Instance=this;HoldSeconds=Config.Bind("Interaction","HoldSeconds",.7f,new ConfigDescription("Time to hold the game's interact control (E by default).",new AcceptableValueRange<float>(.2f,3)));
             PositionOffset=Config.Bind("Placement","PositionOffset",Vector3.zero,"Optional adjustment in locker-local meters for custom ship interiors.");
             RotationOffset=Config.Bind("Placement","RotationOffset",0f,"Optional extra rotation around the ship's up axis, in degrees.");
-            Size=Config.Bind("Placement","LockerScale",1.2f,new ConfigDescription("Locker size multiplier. This wall-mount setting replaces the old Scale setting.",new AcceptableValueRange<float>(.5f,1.5f)));
+            LockerScale=Config.Bind("Placement","LockerScale",1.2f,new ConfigDescription("Locker size multiplier. This wall-mount setting replaces the old Scale setting.",new AcceptableValueRange<float>(.5f,1.5f)));
             MountBelowAnchor=Config.Bind("Placement","MountBelowAnchor",.9f,new ConfigDescription("Locker center distance below the top suit-rack anchor in meters.",new AcceptableValueRange<float>(.2f,1.8f)));
             bundle=AssetBundle.LoadFromFile(Path.Combine(Path.GetDirectoryName(Info.Location),"suitlockerassets"));
             if(!bundle||!(lockerPrefab=bundle.LoadAsset<GameObject>("Assets/Locker/SuitLocker.prefab")))throw new InvalidOperationException("SuitLocker needs suitlockerassets beside SuitLocker.dll.");
@@ -172,7 +172,7 @@ namespace SuitLocker
             var meshBounds=lockerPrefab.GetComponent<MeshFilter>().sharedMesh.bounds;
             // Half the locker's scaled depth plus 1.5 cm. For example, a half depth of 0.25 at the
             // default scale of 1.2 gives 0.315 m.
-            var clearance=meshBounds.extents.z*Size.Value+.015f;
+            var clearance=meshBounds.extents.z*LockerScale.Value+.015f;
             var hit=float.PositiveInfinity;
             // Sample the whole supplied rack anchor so a rounded stock back does
             // not make one blocked center ray look like free space.
@@ -181,7 +181,7 @@ namespace SuitLocker
             // qualifying hit wins.
             foreach(var offset in new[] { -.45f,0,.45f })
             {
-                var origin=wallPosition+lateral*(meshBounds.size.x*Size.Value*offset);
+                var origin=wallPosition+lateral*(meshBounds.size.x*LockerScale.Value*offset);
                 foreach(var wallHit in Physics.RaycastAll(origin,-outward,3,round.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))
                 {
                     // Only surfaces that face back into the room are counted, meaning a normal
@@ -197,12 +197,12 @@ namespace SuitLocker
 
             // The prefab pivot sits at the locker's foot. The foot is half the scaled 1.95 m
             // height below the center, which is 1.17 m at scale 1.2.
-            var footCenter=wallPosition-room.up*((1.95f*Size.Value)*.5f);
+            var footCenter=wallPosition-room.up*((1.95f*LockerScale.Value)*.5f);
             var rotation=Quaternion.LookRotation(outward,room.up)*Quaternion.Euler(0,RotationOffset.Value,0);
             // PositionOffset is rotated into the locker's frame, so it is read in locker-local
             // meters. Parenting to the elevator keeps the locker moving with the ship.
             Locker=Instantiate(lockerPrefab,footCenter+rotation*PositionOffset.Value,rotation,room);
-            Locker.name="SuitLocker";Locker.transform.localScale=Vector3.one*Size.Value;
+            Locker.name="SuitLocker";Locker.transform.localScale=Vector3.one*LockerScale.Value;
             // Use the first suit material with a base color map as the locker material,
             // and replace its albedo/normal/mask textures with the locker's own texture.
             var lockerMaterial=round.unlockablesList.unlockables.Where(item=>item!=null&&item.suitMaterial).Select(item=>item.suitMaterial).FirstOrDefault(material=>material.HasProperty("_BaseColorMap"));
@@ -248,7 +248,7 @@ namespace SuitLocker
             // The hover icon is borrowed from any other trigger, since this one has no asset of
             // its own.
             var prompt=FindObjectsOfType<InteractTrigger>().FirstOrDefault(t=>t!=trigger&&t.hoverIcon);if(prompt)trigger.hoverIcon=prompt.hoverIcon;
-            Logger.LogInfo("SuitLocker 1.0.9 wall-mounted at "+room.InverseTransformPoint(Locker.transform.position)+"; center "+room.InverseTransformPoint(wallPosition)+"; scale "+Size.Value);
+            Logger.LogInfo("SuitLocker 1.0.9 wall-mounted at "+room.InverseTransformPoint(Locker.transform.position)+"; center "+room.InverseTransformPoint(wallPosition)+"; scale "+LockerScale.Value);
         }
         /// <summary>
         /// Distance is measured to a point 1 m up the locker's axis. The host uses the same check
