@@ -83,7 +83,7 @@ namespace SuitLocker
             {
                 // Objects without a valid scene, such as prefab assets, are skipped.
                 if(!suit.gameObject.scene.IsValid())continue;
-                var m=suit.GetComponent<HiddenSuit>();if(!m)m=suit.gameObject.AddComponent<HiddenSuit>();m.Enforce();
+                var hidden=suit.GetComponent<HiddenSuit>();if(!hidden)hidden=suit.gameObject.AddComponent<HiddenSuit>();hidden.Enforce();
             }
         }
         void HideOriginalRack(StartOfRound round)
