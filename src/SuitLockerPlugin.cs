@@ -257,15 +257,14 @@ namespace SuitLocker
         internal bool CanUse(PlayerControllerB player)=>player&&player.isPlayerControlled&&!player.isPlayerDead&&Locker&&Vector3.Distance(player.transform.position,Locker.transform.position+Locker.transform.up)<4.5f;
         internal void SelectSuit(SuitEntry suit)
         {
-            var manager=registeredManager;var player=LocalPlayer;
-            if(!manager||!manager.IsListening||!CanUse(player)){Menu.Status="Move closer to the locker.";return;}
+            if(!registeredManager||!registeredManager.IsListening||!CanUse(LocalPlayer)){Menu.Status="Move closer to the locker.";return;}
             Menu.Status="Requesting "+suit.Name+"…";
             // The host handles its own request directly, without sending a message.
-            if(manager.IsServer){HandleRequest(manager.LocalClientId,suit.Id,suit.Key);return;}
+            if(registeredManager.IsServer){HandleRequest(registeredManager.LocalClientId,suit.Id,suit.Key);return;}
             using var writer=new FastBufferWriter(256,Allocator.Temp);
             // The field order (int id, then the key) must match the reads in OnRequest.
             writer.WriteValueSafe(suit.Id);writer.WriteValueSafe(new FixedString128Bytes(suit.Key));
-            manager.CustomMessagingManager.SendNamedMessage(RequestMessage,NetworkManager.ServerClientId,writer,NetworkDelivery.ReliableSequenced);
+            registeredManager.CustomMessagingManager.SendNamedMessage(RequestMessage,NetworkManager.ServerClientId,writer,NetworkDelivery.ReliableSequenced);
         }
         void OnRequest(ulong sender,FastBufferReader reader)
         {
