@@ -36,7 +36,7 @@ public class BoxCollider : Collider
         if (near > far || near < 0) return false;
         var normal = Vector3.zero;
         normal[axis] = -Math.Sign(step[axis]);
-        hit = new RaycastHit { distance = near, point = origin + direction * near, normal = (transform.rotation * normal).normalized, collider = this };
+        hit = new RaycastHit { distance = near, normal = (transform.rotation * normal).normalized };
         return true;
     }
 }
@@ -44,8 +44,7 @@ public class BoxCollider : Collider
 public struct RaycastHit
 {
     public float distance;
-    public Vector3 point, normal;
-    public Collider collider;
+    public Vector3 normal;
 }
 
 public static class Physics
