@@ -20,8 +20,9 @@ public class BoxCollider : Collider
     internal bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit)
     {
         hit = default;
-        var local = transform.InverseTransformPoint(origin) - center;
-        var step = transform.InverseTransformPoint(origin + direction) - transform.InverseTransformPoint(origin);
+        var start = transform.InverseTransformPoint(origin);
+        var local = start - center;
+        var step = transform.InverseTransformPoint(origin + direction) - start;
         float near = float.NegativeInfinity, far = float.PositiveInfinity;
         var axis = 0;
         for (var i = 0; i < 3; i++)
